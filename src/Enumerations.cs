@@ -48,7 +48,13 @@ namespace HSPKCS11Utils
         TOKEN_DETAILS = 0x00000020,
         CARD_INFO = 0x00000040,
         CARD_DLL = 0x00000080,
-        CSP_PROCESSOR = 0x00000100
+        CSP_PROCESSOR = 0x00000100,
+        HAS_SLOT_INFO = SLOT_INFO,
+        HAS_SLOT_DETAILS = SLOT_DETAILS,
+        HAS_TOKEN_DETAILS = TOKEN_DETAILS,
+        SC_PROCESSOR_INFO = CARD_DLL,
+        HAS_CARD_DETAILS = 0x00000200,
+        SUPPORTED_CARD_INFO = 0x00000400
     }
 
     #endregion Bitmask operators
@@ -56,6 +62,8 @@ namespace HSPKCS11Utils
     public enum P11ATTRIBVALSRCH
     {
         UNKOWN = 0,
+
+        NONE = UNKOWN,
 
         PARTIAL = 1,
 
@@ -80,6 +88,10 @@ namespace HSPKCS11Utils
         SRCH_ALL = 0x00000003,
 
         SRCH_ALL_PARTIAL = 0x00000004,
+
+        SRCH_EXACT_MATCH = SRCH_ALL,
+
+        SRCH_PARTIAL = SRCH_ALL_PARTIAL,
 
         GET_PUBLIC_KEY = 0x00000010,
 
@@ -139,7 +151,9 @@ namespace HSPKCS11Utils
 
         BIG_ENDIAN = 1,
 
-        LITTLE_ENDIAN = 2
+        LITTLE_ENDIAN = 2,
+
+        CLIB_NATIVE_ENDIAN = 3
     }
 
     /// <summary>
@@ -162,7 +176,43 @@ namespace HSPKCS11Utils
 
         AUTHENTICATION,
 
-        SIGNATURE
+        SIGNATURE,
+
+        P11_KEY_PAIR_TYPE_UNKNOWN = UNKNOWN
+    }
+
+    public static class P11KeyType
+    {
+        public const CK_KEY_TYPE UNKNOWN = CK_KEY_TYPE.NA_KEY;
+
+        public const CK_KEY_TYPE P11_KEY_TYPE_UNKNOWN = CK_KEY_TYPE.NA_KEY;
+    }
+
+    /// <summary>
+    /// Bit flags. CONTINUE_UNTIL_END and PUBLIC_PRIVATE_KEYS both read every attribute.
+    /// </summary>
+    public enum P11ENUMERATE
+    {
+        UNKNOWN = 0,
+
+        ALL_CLASS_OBJECTS = 0x00000001,
+
+        ALL_CLASS_OBJECTS_AND_ATTRIBUTES = 0x00000002,
+
+        CONTINUE_UNTIL_END = 0x00000004 | ALL_CLASS_OBJECTS_AND_ATTRIBUTES,
+
+        PUBLIC_PRIVATE_KEYS = 0x00000008 | ALL_CLASS_OBJECTS_AND_ATTRIBUTES
+    }
+
+    public enum P11ATTRIBSRCH
+    {
+        OPTION_NONE = 0,
+
+        OPTION_EXPECTEDCOUNT = 0x00000001,
+
+        OPTION_ANYCOUNT = 0x00000002,
+
+        ATTRIB_ALL_EXPECTED = OPTION_EXPECTEDCOUNT
     }
 
     public enum P11ObjectDetectedResult

@@ -1,4 +1,6 @@
 using HSPKCS11Wrapper;
+using HSWinSCard;
+using SmartCardInfo;
 
 namespace HSPKCS11Utils
 {
@@ -16,6 +18,11 @@ namespace HSPKCS11Utils
     /// object.
     /// </summary>
     public delegate PKCS11ReturnCode onObjectDetectedExDelegate(PKCS11Wrapper wrapper, P11TokenDetails tokenDetails, uint session, ref PKCS11ObjectContainer objCont, ref bool addObject, ref P11ObjectDetectedResult result);
+
+    /// <summary>
+    /// Card-detected callback: picks the registry entry for the card found in a reader.
+    /// </summary>
+    public delegate SCardFunctionReturnCodes OnRequiredSmartCardDetectedDelegate(byte[] ATR, SCardReaderAttribs attribs, out SmartCardConfigContainer outSCConfigCont);
 
 
 }

@@ -795,9 +795,9 @@ namespace HSPKCS11Utils
                     else if ((options & P11ATTRIBVALSRCH.PARTIAL) == P11ATTRIBVALSRCH.PARTIAL)
                     {
                         // Convert the IntPtr buffer to bye array and then
-                        // use SequenceEqual to compare two byte arrays
+                        // use SequenceEqual to compare its first valSz bytes
                         if (_attribClass.pValue.IntPtrToByteArray((int)
-                                _attribClass.ulValueLen).SequenceEqual(val))
+                                _attribClass.ulValueLen).Take(valSz).SequenceEqual(val))
                         {
                             attrib = null;
                             returnCode = _attribClass.toStruct(out attrib);
