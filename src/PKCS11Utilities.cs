@@ -1445,7 +1445,7 @@ namespace HSPKCS11Utils
                 if(ckRes != PKCS11ReturnCode.OK)
                     throw new PKCS11Exception("Failed to create ASN1 DER Public Key", ckRes);
 
-                tmpPubKey = new System.Security.Cryptography.X509Certificates.PublicKey(new System.Security.Cryptography.Oid(PKCS11Crypt.szOID_RSA_RSA), new System.Security.Cryptography.AsnEncodedData(System.Text.Encoding.ASCII.GetBytes("\x05")), new System.Security.Cryptography.AsnEncodedData(asnKey));
+                tmpPubKey = new System.Security.Cryptography.X509Certificates.PublicKey(new System.Security.Cryptography.Oid(PKCS11Crypt.szOID_RSA_RSA), new System.Security.Cryptography.AsnEncodedData(System.Text.Encoding.ASCII.GetBytes("\x05\x00")), new System.Security.Cryptography.AsnEncodedData(asnKey));
 
             }
             catch (Exception e)
