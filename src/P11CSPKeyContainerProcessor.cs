@@ -187,7 +187,9 @@ namespace HSPKCS11Utils {
                         tmpKeyConts.Add(keyContEntry);
                         keyContEntry = null;
                     } else if (returnCode == PKCS11ReturnCode.CKR_FUNCTION_CANCELED) {
-                        returnCode = PKCS11ReturnCode.CKR_MECHANISM_INVALID;
+                        // Enumeration carries on only after OK, CANCEL or OBJECT_NOT_FOUND and keeps the
+                        // last code, so a non-match keeps the matches found so far.
+                        returnCode = (tmpKeyConts == null) ? PKCS11ReturnCode.CKR_NO_OBJECTS_FOUND : PKCS11ReturnCode.CKR_OK;
                     }
 
                 } catch (Exception e) {
