@@ -160,16 +160,11 @@ namespace HSPKCS11Wrapper
     }
 
     /// <summary>
-    /// Arguments of an RSA key pair: size in bits, public exponent (big-endian, default 65537),
-    /// optional CKA_LABEL / CKA_ID, and whether the keys are token (persistent) objects.
+    /// Arguments of an RSA key pair: the modulus size in bits.
     /// </summary>
     public class PKCS11RSAKeyPairArgs
     {
         public uint keySize;
-        public byte[] publicExponent = new byte[] { 0x01, 0x00, 0x01 };
-        public string label;
-        public byte[] id;
-        public bool token = true;
     }
 
     /// <summary>
@@ -186,20 +181,12 @@ namespace HSPKCS11Wrapper
             _array = null;
         }
 
-        protected void addCommon(ref PKCS11RSAKeyPairArgs args, bool isPrivate)
+        protected void addCommon(bool isPrivate)
         {
             CK_ATTRIBUTE? a;
-            PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_TOKEN, args.token, out a); add(a);
+            PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_TOKEN, true, out a); add(a);
             PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_PRIVATE, isPrivate, out a); add(a);
             PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_KEY_TYPE, (uint)CK_KEY_TYPE.CKK_RSA, out a); add(a);
-            if (!string.IsNullOrEmpty(args.label))
-            {
-                PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_LABEL, args.label, Encoding.UTF8, out a); add(a);
-            }
-            if (args.id != null && args.id.Length > 0)
-            {
-                PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_ID, args.id, out a); add(a);
-            }
         }
 
         public abstract void initializeKeyAttributes(ref PKCS11RSAKeyPairArgs args);
@@ -230,11 +217,11 @@ namespace HSPKCS11Wrapper
 
             uninitializeKeyAttributes();
             CK_ATTRIBUTE? a;
-            addCommon(ref args, false);
+            addCommon(false);
             PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_VERIFY, true, out a); add(a);
             PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_ENCRYPT, true, out a); add(a);
             PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_MODULUS_BITS, args.keySize, out a); add(a);
-            PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_PUBLIC_EXPONENT, args.publicExponent ?? new byte[] { 0x01, 0x00, 0x01 }, out a); add(a);
+            PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_PUBLIC_EXPONENT, new byte[] { 0x01, 0x00, 0x01 }, out a); add(a);
         }
     }
 
@@ -248,7 +235,7 @@ namespace HSPKCS11Wrapper
 
             uninitializeKeyAttributes();
             CK_ATTRIBUTE? a;
-            addCommon(ref args, true);
+            addCommon(true);
             PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_SIGN, true, out a); add(a);
             PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_DECRYPT, true, out a); add(a);
         }

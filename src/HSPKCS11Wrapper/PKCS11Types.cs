@@ -197,7 +197,6 @@ namespace HSPKCS11Wrapper
     /// </summary>
     public class CK_C_INITIALIZE_ARGS
     {
-        public const uint CKF_LIBRARY_CANT_CREATE_OS_THREADS = 0x1;
         public const uint CKF_OS_LOCKING_OK = 0x2;
 
         public uint flags = CKF_OS_LOCKING_OK;

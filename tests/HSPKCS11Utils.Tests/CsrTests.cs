@@ -28,7 +28,7 @@ namespace HSPKCS11Utils.Tests
             Assert.Equal(PKCS11ReturnCode.OK, _wrapper.C_OpenSession(_token.SlotId, CK_FLAGS.CKF_SERIAL_SESSION | CK_FLAGS.CKF_RW_SESSION, IntPtr.Zero, null, ref session));
             Assert.Equal(PKCS11ReturnCode.OK, _wrapper.C_Login(session, CK_USER_TYPE.CKU_USER, SoftHsmToken.UserPin, (uint)SoftHsmToken.UserPin.Length));
 
-            var args = new PKCS11RSAKeyPairArgs { keySize = 2048, label = "csr key", id = new byte[] { 1, 2, 3 } };
+            var args = new PKCS11RSAKeyPairArgs { keySize = 2048 };
             Assert.Equal(PKCS11ReturnCode.OK, PKCS11Utilities.createRSAKeyPair(_wrapper, session, ref args, ref hPublic, ref hPrivate, out _publicKey));
             _session = session;
             _hPrivateKey = hPrivate;

@@ -83,7 +83,7 @@ namespace HSPKCS11Utils.Tests
         private static Content Populate(PKCS11Wrapper w, uint s)
         {
             var c = new Content();
-            var args = new PKCS11RSAKeyPairArgs { keySize = 1024, label = "key-1", id = new byte[] { 1, 2 } };
+            var args = new PKCS11RSAKeyPairArgs { keySize = 1024 };
             Assert.Equal(RC.OK, PKCS11Utilities.createRSAKeyPair(w, s, ref args, ref c.hPub, ref c.hPriv, out c.asn1PublicKey));
 
             using RSA rsa = RSA.Create(1024);
@@ -192,7 +192,7 @@ namespace HSPKCS11Utils.Tests
                 Assert.NotEqual(0u, hPub);
                 Assert.NotEqual(0u, hPriv);
 
-                args = new PKCS11RSAKeyPairArgs { keySize = 2048, label = "key-2" };
+                args = new PKCS11RSAKeyPairArgs { keySize = 2048 };
                 Assert.Equal(RC.OK, PKCS11Utilities.createRSAKeyPair(w, o.session, ref args, ref hPub, ref hPriv, out byte[] asn1));
                 PKCS11ObjectContainer pub = null;
                 Assert.Equal(RC.OK, PKCS11Utilities.getObjectAttributesByObjectHandle(w, o.session, hPub, PKCS11CKAUtils.createPublicKeyAttributesTemplate(), ref pub));
@@ -236,8 +236,8 @@ namespace HSPKCS11Utils.Tests
                 PKCS11ObjectContainer pub = all.Single(x => x.getClassType() == CK_OBJECT.CKO_PUBLIC_KEY);
                 PKCS11ObjectContainer cert = all.Single(x => x.getClassType() == CK_OBJECT.CKO_CERTIFICATE);
                 PKCS11ObjectContainer data = all.Single(x => x.getClassType() == CK_OBJECT.CKO_DATA);
-                Assert.Equal("key-1", Encoding.UTF8.GetString(Value(pub, CK_ATTRIBUTE_TYPE.CKA_LABEL)));
-                Assert.Equal(new byte[] { 1, 2 }, Value(all.Single(x => x.getClassType() == CK_OBJECT.CKO_PRIVATE_KEY), CK_ATTRIBUTE_TYPE.CKA_ID));
+                Assert.Equal(new byte[] { 1, 0, 1 }, Value(pub, CK_ATTRIBUTE_TYPE.CKA_PUBLIC_EXPONENT));
+                Assert.Equal(new byte[] { 1 }, Value(all.Single(x => x.getClassType() == CK_OBJECT.CKO_PRIVATE_KEY), CK_ATTRIBUTE_TYPE.CKA_SIGN));
 
                 Assert.Equal(RC.OK, PKCS11Utilities.P11ObjectContainerToCertPublicKey(pub, out PublicKey pk));
                 using (RSA rsa = pk.GetRSAPublicKey())
@@ -263,7 +263,7 @@ namespace HSPKCS11Utils.Tests
                 Assert.Equal(RC.OK, PKCS11Utilities.getObjectAttributesByObjectContainer(w, s, PKCS11CKAUtils.createPublicKeyAttributesTemplate(), P11ATTRIBSRCH.OPTION_EXPECTEDCOUNT, ref key));
                 Assert.Equal(Value(pub, CK_ATTRIBUTE_TYPE.CKA_MODULUS), Value(key, CK_ATTRIBUTE_TYPE.CKA_MODULUS));
                 Assert.Equal(RC.OK, PKCS11Utilities.getObjectAttributesByObjectContainer(w, s, PKCS11CKAUtils.createAllAttributesTemplate(), P11ATTRIBSRCH.OPTION_ANYCOUNT, ref key));
-                Assert.Equal("key-1", Encoding.UTF8.GetString(Value(key, CK_ATTRIBUTE_TYPE.CKA_LABEL)));
+                Assert.Equal(new byte[] { 1, 0, 1 }, Value(key, CK_ATTRIBUTE_TYPE.CKA_PUBLIC_EXPONENT));
 
                 PKCS11ObjectContainer byHandle = null;
                 Assert.Equal(RC.OK, PKCS11Utilities.getObjectAttributesByObjectHandle(w, s, c.hData, PKCS11CKAUtils.createAllAttributesTemplate(), ref byHandle));
