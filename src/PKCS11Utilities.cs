@@ -3526,6 +3526,10 @@ namespace HSPKCS11Utils
                             break;
                         }
                     }
+                    if (hasFoundCard == true)
+                    {
+                        break;
+                    }
                 }
 
                 if (hasFoundCard == true)
@@ -3597,6 +3601,10 @@ namespace HSPKCS11Utils
                             break;
                         }
                     }
+                    if (hasFoundCard == true)
+                    {
+                        break;
+                    }
                 }
 
                 if (hasFoundCard == true)
@@ -3665,6 +3673,10 @@ namespace HSPKCS11Utils
                             hasFoundCard = true;
                             break;
                         }
+                    }
+                    if (hasFoundCard == true)
+                    {
+                        break;
                     }
                 }
 

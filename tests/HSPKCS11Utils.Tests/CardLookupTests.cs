@@ -120,6 +120,37 @@ namespace HSPKCS11Utils.Tests
             Assert.Equal(PKCS11ReturnCode.TOKEN_NOT_PRESENT, PKCS11Utilities.getP11SupportedCardByCardSeriesForFirstReaderWithMatchingSmartCardPresent("SoftHSM2", null, out card, PKCS11Utilities.OnGetP11LibraryForDetectedSmartCard));
         }
 
+        /// <summary>Issue 10: a second card of the same series and maker, in no reader, after the token's.</summary>
+        [Fact]
+        public void BySeriesAndManufacturer_TwoRegisteredCards_FindTheTokenFirst()
+        {
+            string shipped = Path.Combine(AppContext.BaseDirectory, "SmartCardRegistry.xml");
+            string registryPath = Path.Combine(_token.Folder, "SmartCardRegistry.xml");
+            File.WriteAllText(registryPath, File.ReadAllText(shipped).Replace("</SmartCardRegistry>",
+                "  <SmartCard Name=\"Second Card\" Manufacturer=\"SoftHSM project\" Series=\"2\" SeriesName=\"SoftHSM2\">\n" +
+                "    <Interface ATR=\"3B07536F667448534E\" />\n" +
+                "    <DLLEntry ProviderType=\"PKCS11_WRAPPER\" Path=\"" + SoftHsmToken.Module + "\" />\n" +
+                "  </SmartCard>\n</SmartCardRegistry>"));
+
+            SmartCardRegistry registry = SmartCardConfigXMLUtils.smartCardRegistry;
+            try
+            {
+                Assert.Equal(CommonReturnCode.OK, SmartCardConfigXMLUtils.LoadSmartCardRegistry(registryPath));
+                OnRequiredSmartCardDetectedDelegate onDetected = PKCS11Utilities.OnGetP11LibraryForDetectedSmartCard;
+
+                PKCS11ReturnCode rc = PKCS11Utilities.getP11SupportedCardByCardSeriesForFirstReaderWithMatchingSmartCardPresent(2u, null, out P11SupportedCard card, onDetected);
+                FinalizeCard(AssertIsToken(rc, card));
+                rc = PKCS11Utilities.getP11SupportedCardByCardSeriesForFirstReaderWithMatchingSmartCardPresent("SoftHSM2", null, out card, onDetected);
+                FinalizeCard(AssertIsToken(rc, card));
+                rc = PKCS11Utilities.getP11SupportedCardByManufacturerForFirstReaderWithMatchingSmartCardPresent("SoftHSM project", null, out card, onDetected);
+                FinalizeCard(AssertIsToken(rc, card));
+            }
+            finally
+            {
+                SmartCardConfigXMLUtils.smartCardRegistry = registry;
+            }
+        }
+
         [Fact]
         public void NamedReader_FindsTheToken_UnknownReaderNotPresent()
         {
