@@ -89,10 +89,12 @@ namespace HSPKCS11Utils {
                 pkcsRV = wrapper.C_CreateObject(session, attributeTemplate, (uint)attributeTemplate.Length, ref outObjectHandle);
                 if (pkcsRV != PKCS11ReturnCode.CKR_OK) throw new PKCS11Exception("C_CreateObject failed", pkcsRV);
 
-                // If this hook fails, the object created above stays on the token; nothing here
-                // deletes it.
+                // If this hook fails, the object created above is destroyed again.
                 pkcsRV = onKeyContainerObjectCreated(wrapper, tokenDetails, session, associationID, outObjectHandle, associationReference, out keyContainerAssocReference);
-                if (pkcsRV != PKCS11ReturnCode.CKR_OK) throw new PKCS11Exception("onKeyContainerObjectCreated failed", pkcsRV);
+                if (pkcsRV != PKCS11ReturnCode.CKR_OK) {
+                    wrapper.C_DestroyObject(session, outObjectHandle);
+                    throw new PKCS11Exception("onKeyContainerObjectCreated failed", pkcsRV);
+                }
 
                 outAssociationReference = keyContainerAssocReference;
 
@@ -144,7 +146,7 @@ namespace HSPKCS11Utils {
                     // matched.
                     if (contentEntries == null)
                         contentEntries = tmpKeyConts;
-                    else
+                    else if (tmpKeyConts != null)
                         contentEntries.AddRange(tmpKeyConts);
                 }
 
