@@ -1301,7 +1301,7 @@ namespace HSPKCS11Utils
                         if (entry == null) { continue; }
                         // Byte-for-byte comparison of the whole ID. A partial or prefix overlap is
                         // not treated as a duplicate.
-                        if (entry.associationID.SequenceEqual(associationID))
+                        if (associationID != null && entry.associationID.SequenceEqual(associationID))
                         {
                             throw new PKCS11Exception(
                                     "A Card Content Entry with the association ID of '" +
@@ -1630,8 +1630,7 @@ namespace HSPKCS11Utils
                         out searchContentEntry);
 
                 // Only "not found" and "empty card" are turned into descriptive errors here. Other
-                // non-OK codes fall through to GetAssociationReference with searchContentEntry
-                // still null.
+                // non-OK codes stop the import with their own code.
                 if (returnCode != PKCS11ReturnCode.CKR_OK)
                 {
                     if (returnCode == PKCS11ReturnCode.CKR_OBJECT_HANDLE_INVALID)
@@ -1645,6 +1644,7 @@ namespace HSPKCS11Utils
                         errMsg = "getFirstAssociatedCardContentEntryByAssociationID failed because smart card is empty";
                         throw new PKCS11Exception(errMsg, returnCode);
                     }
+                    throw new PKCS11Exception("getFirstAssociatedCardContentEntryByAssociationID failed", returnCode);
                 }
 
                 // Produces the reference buffer that links the certificate to the existing entry.

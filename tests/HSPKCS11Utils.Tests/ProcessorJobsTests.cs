@@ -184,9 +184,9 @@ namespace HSPKCS11Utils.Tests
                 Assert.Equal(certs[i].Thumbprint, entry.X509Certificate.Thumbprint);
             }
 
-            // A certificate for an ID with no entry is not imported.
+            // A certificate for an ID with no entry is not imported; the lookup's code is returned.
             int count = ObjectCount();
-            Assert.NotEqual(OK, _handler.ImportCertificateAndAssociateWithContentEntry(W, TD, _session, "nobody", certs[0].RawData));
+            Assert.Equal(PKCS11ReturnCode.CKR_NO_OBJECTS_FOUND, _handler.ImportCertificateAndAssociateWithContentEntry(W, TD, _session, "nobody", certs[0].RawData));
             Assert.Equal(count, ObjectCount());
         }
 
