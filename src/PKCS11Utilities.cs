@@ -779,7 +779,8 @@ namespace HSPKCS11Utils
         }
         /// <summary>
         /// Builds a public-key info structure for the given key bytes. CryptEncodeObject runs only
-        /// as a size query, to check that CryptoAPI accepts the structure.
+        /// as a size query, to check that CryptoAPI accepts the structure. The caller must release
+        /// the key and parameter buffers in outPKInfo with freePublicKeyInfo.
         /// </summary>
         public static PKCS11ReturnCode ASN1PublicKeyToCertPublicKeyInfo(byte[] ASN1KeyData, out CERT_PUBLIC_KEY_INFO? outPKInfo)
         {
@@ -851,25 +852,27 @@ namespace HSPKCS11Utils
 
                 LogManager.GetCurrentClassLogger()?.Error(errorMessage);
 
-            }
-            finally
-            {
                 if (pubKeyPtr != IntPtr.Zero)
                     UnmanagedMemoryUtils.FreeMemory(ref pubKeyPtr);
 
                 if (objectIDPtr != IntPtr.Zero)
                     UnmanagedMemoryUtils.FreeMemory(ref objectIDPtr);
-
+            }
+            finally
+            {
                 if (pObjectData != IntPtr.Zero)
+                {
+                    Marshal.DestroyStructure<CERT_PUBLIC_KEY_INFO>(pObjectData);
                     UnmanagedMemoryUtils.FreeMemory(ref pObjectData);
+                }
             }
 
             return (retCode);
         }
 
         /// <summary>
-        /// Same as the out overload, except the key and parameter buffers stay allocated in
-        /// outPKInfo. The caller must release them with freePublicKeyInfo.
+        /// Same as the out overload: the key and parameter buffers stay allocated in outPKInfo, and
+        /// the caller must release them with freePublicKeyInfo.
         /// </summary>
         public static PKCS11ReturnCode ASN1PublicKeyToCertPublicKeyInfo(byte[] ASN1KeyData, ref CERT_PUBLIC_KEY_INFO outPKInfo)
         {
@@ -934,13 +937,21 @@ namespace HSPKCS11Utils
 
                 LogManager.GetCurrentClassLogger()?.Error(errorMessage);
 
+                if (pubKeyPtr != IntPtr.Zero)
+                    UnmanagedMemoryUtils.FreeMemory(ref pubKeyPtr);
+
+                if (objectIDPtr != IntPtr.Zero)
+                    UnmanagedMemoryUtils.FreeMemory(ref objectIDPtr);
             }
             finally
             {                
                 // Only the temporary marshalled copy is freed here. pbData pointers copied into
                 // outPKInfo are left for the caller.
                 if (pObjectData != IntPtr.Zero)
+                {
+                    Marshal.DestroyStructure<CERT_PUBLIC_KEY_INFO>(pObjectData);
                     UnmanagedMemoryUtils.FreeMemory(ref pObjectData);
+                }
             }
 
             return (retCode);
@@ -1123,6 +1134,7 @@ namespace HSPKCS11Utils
 
                 if (certRequestInforBufferPtr != IntPtr.Zero)
                 {
+                    Marshal.DestroyStructure<CERT_REQUEST_INFO>(certRequestInforBufferPtr);
                     UnmanagedMemoryUtils.FreeMemory(ref certRequestInforBufferPtr);
                     nameBufferPtr = IntPtr.Zero;
                 }
@@ -1245,6 +1257,7 @@ namespace HSPKCS11Utils
 
                 if (bufferPtr != IntPtr.Zero)
                 {
+                    Marshal.DestroyStructure<CERT_SIGNED_CONTENT_INFO>(bufferPtr);
                     UnmanagedMemoryUtils.FreeMemory(ref bufferPtr);
                     bufferPtr = IntPtr.Zero;
                 }
@@ -2015,7 +2028,7 @@ namespace HSPKCS11Utils
                 {
                     PKCS11ReturnCode finRes = wrapper.C_FindObjectsFinal(session);
                     if (finRes != PKCS11ReturnCode.OK)
-                        throw new PKCS11Exception("Call to C_FindObjectsFinal failed.", finRes);
+                        retCode = finRes;
                 }
             }
 
@@ -2804,6 +2817,8 @@ namespace HSPKCS11Utils
                                         retVal[0].pValue = IntPtr.Zero;
                                         retVal[0].ulValueLen = 0;
                                     }
+                                    else
+                                        UnmanagedMemoryUtils.FreeMemory(ref retVal[0].pValue);
                                 }
                             }
                             else
@@ -3055,7 +3070,7 @@ namespace HSPKCS11Utils
                             retCode = PKCS11ReturnCode.OK;
                         }
                     }
-                    else if (((options & P11ATTRIBSRCH.OPTION_EXPECTEDCOUNT) == P11ATTRIBSRCH.OPTION_EXPECTEDCOUNT) && (P11Object.getAttributeCount() != attribTemplate.Count()))
+                    else if (((options & P11ATTRIBSRCH.OPTION_EXPECTEDCOUNT) == P11ATTRIBSRCH.OPTION_EXPECTEDCOUNT) && (out_Obj.getAttributeCount() != attribTemplate.Count()))
                     {
                         retCode = PKCS11ReturnCode.CANCEL;
                     }
@@ -3354,6 +3369,7 @@ namespace HSPKCS11Utils
                                     hasFoundCard = true;
                                     break;
                                 }
+                                foundWrapper.C_Finalize(IntPtr.Zero);
                             }
                         }
                     }
@@ -3455,6 +3471,7 @@ namespace HSPKCS11Utils
                                 foundCard        = true;
                                 break;
                             }
+                            foundWrapper.C_Finalize(IntPtr.Zero);
                         }
                     }
                 }
@@ -3768,6 +3785,7 @@ namespace HSPKCS11Utils
                                 hasFoundCard    = true;
                                 break;
                             }
+                            foundWrapper.C_Finalize(IntPtr.Zero);
                         }
                     }
                 }

@@ -138,6 +138,19 @@ namespace HSPKCS11Utils.Tests
         }
 
         [Fact]
+        public void PublicKeyInfo_OutOverload_KeepsTheKeyAndParameterBuffers()
+        {
+            using RSA rsa = RSA.Create(2048);
+            byte[] key = rsa.ExportRSAPublicKey();
+
+            Assert.Equal(PKCS11ReturnCode.OK, PKCS11Utilities.ASN1PublicKeyToCertPublicKeyInfo(key, out HSCryptoAPI.CERT_PUBLIC_KEY_INFO? info));
+            HSCryptoAPI.CERT_PUBLIC_KEY_INFO pkInfo = info.Value;
+            Assert.Equal(key, ConversionUtilities.IntPtrToByteArray(pkInfo.PublicKey.pbData, (int)pkInfo.PublicKey.cbData));
+            Assert.Equal(new byte[] { 0x05, 0x00 }, ConversionUtilities.IntPtrToByteArray(pkInfo.Algorithm.Parameters.pbData, 2));
+            PKCS11Utilities.freePublicKeyInfo(ref pkInfo);
+        }
+
+        [Fact]
         public void EncodedName_ReversesTheRdnOrder()
         {
             Assert.Equal(PKCS11ReturnCode.OK, PKCS11Utilities.X500CertStringToEncodedCertificateName("CN=Test User, O=\"Example, Org\", C=GB", out byte[] encoded));
