@@ -482,7 +482,7 @@ namespace HSPKCS11Utils
 
                 // Use findAttributeValue to check the attribute value
                 returnCode = this.findAttributeValue(attribType,
-                    options, val, val.Length, out attrib);
+                    options, val, valSz, out attrib);
                 // A missing or non-matching attribute still returns ATTRIBUTE_NOT_FOUND to the
                 // caller, without being logged as an error. Any other code is logged.
                 if (returnCode != PKCS11ReturnCode.CKR_OK &&
@@ -768,7 +768,7 @@ namespace HSPKCS11Utils
                             // Convert the IntPtr buffer to bye array and then
                             // use SequenceEqual to compare two byte arrays
                             if (_attribClass.pValue.IntPtrToByteArray((int)
-                                    _attribClass.ulValueLen).SequenceEqual(val))
+                                    _attribClass.ulValueLen).SequenceEqual(val.Take(valSz)))
                             {
                                 attrib = null;
                                 // On a match, the returned structure comes from toStruct on the
@@ -797,7 +797,7 @@ namespace HSPKCS11Utils
                         // Convert the IntPtr buffer to bye array and then
                         // use SequenceEqual to compare its first valSz bytes
                         if (_attribClass.pValue.IntPtrToByteArray((int)
-                                _attribClass.ulValueLen).Take(valSz).SequenceEqual(val))
+                                _attribClass.ulValueLen).Take(valSz).SequenceEqual(val.Take(valSz)))
                         {
                             attrib = null;
                             returnCode = _attribClass.toStruct(out attrib);
@@ -931,6 +931,7 @@ namespace HSPKCS11Utils
                 // The null-conditional operator keeps this safe to call from the finalizer even if
                 // the list was never assigned.
                 m_objAttributes?.Clear();
+                m_classValue = (CK_OBJECT)0xffffffff;
             }
             catch (Exception ex)
             {
