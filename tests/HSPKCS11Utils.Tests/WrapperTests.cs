@@ -10,7 +10,7 @@ namespace HSPKCS11Utils.Tests
     /// Issue 3: the PKCS#11 wrapper over the real SoftHSM2 module, each job driven through
     /// PKCS11Utilities' public calls on a fresh token.
     /// </summary>
-    public class WrapperJobsTests
+    public class WrapperTests
     {
         private const P11ActionFlags OpenFlags = P11ActionFlags.INITIALIZE | P11ActionFlags.CREATE_SESSION | P11ActionFlags.LOG_IN;
         private const P11ActionFlags CloseFlags = P11ActionFlags.LOG_OUT | P11ActionFlags.DESTROY_SESSION | P11ActionFlags.INITIALIZE;
@@ -97,7 +97,6 @@ namespace HSPKCS11Utils.Tests
             return c;
         }
 
-        // Job 1
         [Fact]
         public void GetAllCardReaders_ListsTheTokenSlotWithItsSlotInfo()
         {
@@ -129,7 +128,6 @@ namespace HSPKCS11Utils.Tests
             Assert.False(w.isInitialized);
         }
 
-        // Job 2
         [Fact]
         public void ExecuteP11Action_RunsOnLoggedInSessionAndTearsDownOnFailure()
         {
@@ -178,7 +176,6 @@ namespace HSPKCS11Utils.Tests
             w.uninitPKCS11Library();
         }
 
-        // Job 3
         [Fact]
         public void CreateRSAKeyPair_BothOverloads_PublicKeyMatchesToken()
         {
@@ -218,7 +215,6 @@ namespace HSPKCS11Utils.Tests
             }
         }
 
-        // Job 4
         [Fact]
         public void EnumerateAndReadContent_AllOverloadsAndConversions()
         {
@@ -307,7 +303,6 @@ namespace HSPKCS11Utils.Tests
             }
         }
 
-        // Job 4, empty card
         [Fact]
         public void EnumerateContent_EmptyTokenAnswersKeyNotExist()
         {
@@ -330,7 +325,6 @@ namespace HSPKCS11Utils.Tests
             }
         }
 
-        // Job 5
         [Fact]
         public void SignData_Sha256RsaPkcs_VerifiesWithTokenPublicKey()
         {
@@ -360,7 +354,6 @@ namespace HSPKCS11Utils.Tests
             }
         }
 
-        // Job 6
         [Fact]
         public void DeleteAllContent_BothVariantsLeaveTheTokenEmpty()
         {

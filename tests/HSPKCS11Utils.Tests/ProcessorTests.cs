@@ -14,7 +14,7 @@ namespace HSPKCS11Utils.Tests
     /// (P11TokenCSPKeyContainerProcessor) on a fresh SoftHSM token, in a session opened (and by
     /// default logged in as user) through ExecuteP11Action.
     /// </summary>
-    public class ProcessorJobsTests : IDisposable
+    public class ProcessorTests : IDisposable
     {
         private const PKCS11ReturnCode OK = PKCS11ReturnCode.CKR_OK;
 
@@ -27,7 +27,7 @@ namespace HSPKCS11Utils.Tests
         private PKCS11Wrapper W => _card.wrapper;
         private P11TokenDetails TD => _card.slotDetails.tokenDetails;
 
-        public ProcessorJobsTests()
+        public ProcessorTests()
         {
             if (SmartCardConfigXMLUtils.smartCardRegistry == null)
                 Assert.Equal(CommonReturnCode.OK, SmartCardConfigXMLUtils.LoadSmartCardRegistry());
@@ -101,7 +101,7 @@ namespace HSPKCS11Utils.Tests
         private static byte[] Bytes(string id) => Encoding.ASCII.GetBytes(id);
 
         [Fact]
-        public void Job1_CreateKeyPairAndCSR_StringAndByteID()
+        public void CreateKeyPairAndCSR_StringAndByteID()
         {
             Open();
             CertificateRequest csr = CreateEntry("alpha");
@@ -123,7 +123,7 @@ namespace HSPKCS11Utils.Tests
         }
 
         [Fact]
-        public void Job2_SearchesFindTheSecondOfThreeEntries()
+        public void SearchesFindTheSecondOfThreeEntries()
         {
             Open();
             foreach (string id in new[] { "alpha", "bravo", "charlie" })
@@ -166,7 +166,7 @@ namespace HSPKCS11Utils.Tests
         }
 
         [Fact]
-        public void Job3_ImportCertificate_EachOverload()
+        public void ImportCertificate_EachOverload()
         {
             Open();
             string[] ids = { "imp-1", "imp-2", "imp-3", "imp-4" };
@@ -191,7 +191,7 @@ namespace HSPKCS11Utils.Tests
         }
 
         [Fact]
-        public void Job4_DeleteOneEntryThenAll()
+        public void DeleteOneEntryThenAll()
         {
             Open();
             CreateEntry("keep");
@@ -210,7 +210,7 @@ namespace HSPKCS11Utils.Tests
         }
 
         [Fact]
-        public void Job5_VerifyAndChangeUserPin()
+        public void VerifyAndChangeUserPin()
         {
             Open();
             int retries = 0;
@@ -229,7 +229,7 @@ namespace HSPKCS11Utils.Tests
         }
 
         [Fact]
-        public void Job5_ChangeAdminPinAndUnblockUserPin()
+        public void ChangeAdminPinAndUnblockUserPin()
         {
             Open(CK_USER_TYPE.CKU_SO);
             Assert.Equal(OK, _handler.ChangeAdminPin(W, TD, _session, SoftHsmToken.SoPin, "8765"));
@@ -250,7 +250,7 @@ namespace HSPKCS11Utils.Tests
         }
 
         [Fact]
-        public void Job6_SerialNumberAppletAndSession()
+        public void SerialNumberAppletAndSession()
         {
             Open();
             Assert.Equal(OK, _handler.GetSerialNumber(W, TD, _session, out string serial));
@@ -269,7 +269,7 @@ namespace HSPKCS11Utils.Tests
         }
 
         [Fact]
-        public void Job7_UninitializedOrProcessorlessHandlerRefusesEachCall()
+        public void UninitializedOrProcessorlessHandlerRefusesEachCall()
         {
             PKCS11Wrapper w = new PKCS11Wrapper();
             P11TokenDetails td = new P11TokenDetails();
