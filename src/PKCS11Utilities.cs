@@ -400,16 +400,16 @@ namespace HSPKCS11Utils
             }
             finally
             {
-                PKCS11ReturnCode finalzeRet = PKCS11ReturnCode.OK;
+                PKCS11ReturnCode finalizeRet = PKCS11ReturnCode.OK;
 
                 // On success, nothing this call set up is torn down, so the session and login stay
                 // open for later calls. Steps still requested through options.flags run either
                 // way.
-                finalzeRet = FinalizeP11ActionRequestResponse(options, didError ? tearDownFlags : P11ActionFlags.NONE);
+                finalizeRet = FinalizeP11ActionRequestResponse(options, didError ? tearDownFlags : P11ActionFlags.NONE);
                 // A teardown failure replaces the result only when the action itself succeeded. An
                 // earlier error code is never overwritten.
-                if ((ckRes == PKCS11ReturnCode.OK) && (finalzeRet != PKCS11ReturnCode.OK))
-                    ckRes = finalzeRet;
+                if ((ckRes == PKCS11ReturnCode.OK) && (finalizeRet != PKCS11ReturnCode.OK))
+                    ckRes = finalizeRet;
             }
 
             return (ckRes);
@@ -788,9 +788,9 @@ namespace HSPKCS11Utils
             CERT_PUBLIC_KEY_INFO    tmpPubKeyInfo;
 
             IntPtr      pubKeyPtr       = IntPtr.Zero;
-            IntPtr      objectIDPtr     = IntPtr.Zero;
+            IntPtr      algParamsPtr    = IntPtr.Zero;
             IntPtr      pObjectData     = IntPtr.Zero;
-            int         encoding        = 0;
+            int         encodedLen      = 0;
 
             outPKInfo = new CERT_PUBLIC_KEY_INFO?();
 
@@ -802,18 +802,18 @@ namespace HSPKCS11Utils
                 Marshal.Copy(ASN1KeyData, 0, pubKeyPtr, ASN1KeyData.Length);
 
 
-                objectIDPtr = UnmanagedMemoryUtils.AllocateMemory(2);
+                algParamsPtr = UnmanagedMemoryUtils.AllocateMemory(2);
 
                 // These bytes become the algorithm parameters and must stay in unmanaged memory
                 // while the structure is in use.
-                Marshal.Copy(new byte[] { 0x05, 0x00 }, 0, objectIDPtr, 2);
+                Marshal.Copy(new byte[] { 0x05, 0x00 }, 0, algParamsPtr, 2);
 
 
                 tmpPubKeyInfo                       = new CERT_PUBLIC_KEY_INFO();
-                tmpPubKeyInfo.Algorithm.pszObjId    = "1.2.840.113549.1.1.1";
+                tmpPubKeyInfo.Algorithm.pszObjId    = PKCS11Crypt.szOID_RSA_RSA;
 
                 tmpPubKeyInfo.Algorithm.Parameters.cbData = 2;
-                tmpPubKeyInfo.Algorithm.Parameters.pbData = objectIDPtr;
+                tmpPubKeyInfo.Algorithm.Parameters.pbData = algParamsPtr;
 
                 tmpPubKeyInfo.PublicKey.cbData = (uint)ASN1KeyData.Length;
                 tmpPubKeyInfo.PublicKey.pbData = pubKeyPtr;
@@ -827,7 +827,7 @@ namespace HSPKCS11Utils
 
                 // Passing a null output buffer makes CryptoAPI only compute the encoded length. A
                 // failure here means the structure cannot be encoded.
-                if (HSCryptoAPI.CryptoAPI.CryptEncodeObject((int)EncodingTypes.PKCS_7_ASN_ENCODING | (int)EncodingTypes.X509_ASN_ENCODING, (int)LPSTR.X509_PUBLIC_KEY_INFO, pObjectData, null, ref encoding) == false)
+                if (HSCryptoAPI.CryptoAPI.CryptEncodeObject((int)EncodingTypes.PKCS_7_ASN_ENCODING | (int)EncodingTypes.X509_ASN_ENCODING, (int)LPSTR.X509_PUBLIC_KEY_INFO, pObjectData, null, ref encodedLen) == false)
                 {
                     int WinError = HSUtils.Utilities.GetLastError();
                     throw new PKCS11Exception("CryptEncodeObject failed. WinError " + HSUtils.Utilities.GetLastErrorMessage(WinError), PKCS11ReturnCode.FUNCTION_FAILED);
@@ -855,8 +855,8 @@ namespace HSPKCS11Utils
                 if (pubKeyPtr != IntPtr.Zero)
                     UnmanagedMemoryUtils.FreeMemory(ref pubKeyPtr);
 
-                if (objectIDPtr != IntPtr.Zero)
-                    UnmanagedMemoryUtils.FreeMemory(ref objectIDPtr);
+                if (algParamsPtr != IntPtr.Zero)
+                    UnmanagedMemoryUtils.FreeMemory(ref algParamsPtr);
             }
             finally
             {
@@ -880,9 +880,9 @@ namespace HSPKCS11Utils
             CERT_PUBLIC_KEY_INFO    tmpPubKeyInfo;
 
             IntPtr      pubKeyPtr           = IntPtr.Zero;
-            IntPtr      objectIDPtr         = IntPtr.Zero;
+            IntPtr      algParamsPtr        = IntPtr.Zero;
             IntPtr      pObjectData         = IntPtr.Zero;
-            int encoding = 0;
+            int encodedLen = 0;
            
             try
             {
@@ -891,16 +891,16 @@ namespace HSPKCS11Utils
                 Marshal.Copy(ASN1KeyData, 0, pubKeyPtr, ASN1KeyData.Length);
 
 
-                objectIDPtr = UnmanagedMemoryUtils.AllocateMemory(2);
+                algParamsPtr = UnmanagedMemoryUtils.AllocateMemory(2);
 
-                Marshal.Copy(new byte[] { 0x05, 0x00 }, 0, objectIDPtr, 2);
+                Marshal.Copy(new byte[] { 0x05, 0x00 }, 0, algParamsPtr, 2);
 
 
                 tmpPubKeyInfo                       = new CERT_PUBLIC_KEY_INFO();
-                tmpPubKeyInfo.Algorithm.pszObjId    = "1.2.840.113549.1.1.1";
+                tmpPubKeyInfo.Algorithm.pszObjId    = PKCS11Crypt.szOID_RSA_RSA;
 
                 tmpPubKeyInfo.Algorithm.Parameters.cbData = 2;
-                tmpPubKeyInfo.Algorithm.Parameters.pbData = objectIDPtr;
+                tmpPubKeyInfo.Algorithm.Parameters.pbData = algParamsPtr;
 
                 tmpPubKeyInfo.PublicKey.cbData = (uint)ASN1KeyData.Length;
                 tmpPubKeyInfo.PublicKey.pbData = pubKeyPtr;
@@ -912,7 +912,7 @@ namespace HSPKCS11Utils
                     throw new PKCS11Exception("StructureToIntPtr failed. " + HSUtils.StringValueExtension.ToStringValue(cRes), PKCS11ReturnCode.HOST_MEMORY);
 
 
-                if (HSCryptoAPI.CryptoAPI.CryptEncodeObject((int)EncodingTypes.PKCS_7_ASN_ENCODING | (int)EncodingTypes.X509_ASN_ENCODING, (int)LPSTR.X509_PUBLIC_KEY_INFO, pObjectData, null, ref encoding) == false)
+                if (HSCryptoAPI.CryptoAPI.CryptEncodeObject((int)EncodingTypes.PKCS_7_ASN_ENCODING | (int)EncodingTypes.X509_ASN_ENCODING, (int)LPSTR.X509_PUBLIC_KEY_INFO, pObjectData, null, ref encodedLen) == false)
                 {
                     int WinError = HSUtils.Utilities.GetLastError();
                     throw new PKCS11Exception("CryptEncodeObject failed. WinError " + HSUtils.Utilities.GetLastErrorMessage(WinError), PKCS11ReturnCode.FUNCTION_FAILED);
@@ -940,8 +940,8 @@ namespace HSPKCS11Utils
                 if (pubKeyPtr != IntPtr.Zero)
                     UnmanagedMemoryUtils.FreeMemory(ref pubKeyPtr);
 
-                if (objectIDPtr != IntPtr.Zero)
-                    UnmanagedMemoryUtils.FreeMemory(ref objectIDPtr);
+                if (algParamsPtr != IntPtr.Zero)
+                    UnmanagedMemoryUtils.FreeMemory(ref algParamsPtr);
             }
             finally
             {                
@@ -978,7 +978,6 @@ namespace HSPKCS11Utils
 
                 if (e.GetType() == typeof(PKCS11Exception))
                 {
-                    PKCS11ReturnCode retCode = (e as PKCS11Exception).returnCode;
                     errorMessage = "PKCS#11 Exception Occurred - " + e.Message;
                 }
                 else
@@ -1060,7 +1059,7 @@ namespace HSPKCS11Utils
             CERT_REQUEST_INFO certRequestInfo = new CERT_REQUEST_INFO();
 
             IntPtr nameBufferPtr = IntPtr.Zero;
-            IntPtr certRequestInforBufferPtr = IntPtr.Zero;
+            IntPtr certRequestInfoBufferPtr = IntPtr.Zero;
             byte[] encodedCertRequestInfo = null;
             uint bufferLen = 0;
 
@@ -1081,15 +1080,15 @@ namespace HSPKCS11Utils
       
                 }
 
-                certRequestInforBufferPtr = UnmanagedMemoryUtils.AllocateMemory(Marshal.SizeOf(certRequestInfo));
+                certRequestInfoBufferPtr = UnmanagedMemoryUtils.AllocateMemory(Marshal.SizeOf(certRequestInfo));
                 // fDeleteOld is false because the buffer was just allocated and holds no earlier
                 // structure to release.
-                Marshal.StructureToPtr(certRequestInfo, certRequestInforBufferPtr, false);
+                Marshal.StructureToPtr(certRequestInfo, certRequestInfoBufferPtr, false);
 
 
                 // The first call with a null buffer only returns the encoded length, and the
                 // second call fills the array of that size.
-                if (CryptoAPI.CryptEncodeObjectEx((uint)EncodingTypes.X509_ASN_ENCODING, (uint)LPSTR.X509_CERT_REQUEST, certRequestInforBufferPtr, (uint)EncodeObjectFlags.NONE, IntPtr.Zero, null, ref bufferLen) == false)
+                if (CryptoAPI.CryptEncodeObjectEx((uint)EncodingTypes.X509_ASN_ENCODING, (uint)LPSTR.X509_CERT_REQUEST, certRequestInfoBufferPtr, (uint)EncodeObjectFlags.NONE, IntPtr.Zero, null, ref bufferLen) == false)
                 {
                     throw new PKCS11Exception("CryptEncodeObjectEx(1) failed", PKCS11ReturnCode.FUNCTION_FAILED);
                 }
@@ -1097,7 +1096,7 @@ namespace HSPKCS11Utils
                 {
                     encodedCertRequestInfo = new byte[bufferLen];
 
-                    if (CryptoAPI.CryptEncodeObjectEx((uint)EncodingTypes.X509_ASN_ENCODING, (uint)LPSTR.X509_CERT_REQUEST, certRequestInforBufferPtr, (uint)EncodeObjectFlags.NONE, IntPtr.Zero, encodedCertRequestInfo, ref bufferLen) == false)
+                    if (CryptoAPI.CryptEncodeObjectEx((uint)EncodingTypes.X509_ASN_ENCODING, (uint)LPSTR.X509_CERT_REQUEST, certRequestInfoBufferPtr, (uint)EncodeObjectFlags.NONE, IntPtr.Zero, encodedCertRequestInfo, ref bufferLen) == false)
                     {
                         throw new PKCS11Exception("CryptEncodeObjectEx(2) failed", PKCS11ReturnCode.FUNCTION_FAILED);
                     }
@@ -1132,11 +1131,11 @@ namespace HSPKCS11Utils
                 }
 
 
-                if (certRequestInforBufferPtr != IntPtr.Zero)
+                if (certRequestInfoBufferPtr != IntPtr.Zero)
                 {
-                    Marshal.DestroyStructure<CERT_REQUEST_INFO>(certRequestInforBufferPtr);
-                    UnmanagedMemoryUtils.FreeMemory(ref certRequestInforBufferPtr);
-                    nameBufferPtr = IntPtr.Zero;
+                    Marshal.DestroyStructure<CERT_REQUEST_INFO>(certRequestInfoBufferPtr);
+                    UnmanagedMemoryUtils.FreeMemory(ref certRequestInfoBufferPtr);
+                    certRequestInfoBufferPtr = IntPtr.Zero;
                 }
             }
 
@@ -1157,7 +1156,7 @@ namespace HSPKCS11Utils
             IntPtr digitalSigPtr    = IntPtr.Zero;
             IntPtr infoPtr          = IntPtr.Zero;
             IntPtr bufferPtr        = IntPtr.Zero;
-            byte[] outputPtr        = null;
+            byte[] encodedCSR       = null;
             uint bufferLen = 0;
 
             byte[]  tmpSignature    = null;
@@ -1212,15 +1211,15 @@ namespace HSPKCS11Utils
                 }
                 else
                 {
-                    outputPtr = new byte[bufferLen];
+                    encodedCSR = new byte[bufferLen];
 
-                    if (CryptoAPI.CryptEncodeObjectEx((uint)EncodingTypes.PKCS_7_ASN_ENCODING | (uint)EncodingTypes.X509_ASN_ENCODING, (uint)LPSTR.X509_CERT, bufferPtr, (uint)EncodeObjectFlags.NONE, IntPtr.Zero, outputPtr, ref bufferLen) == false)
+                    if (CryptoAPI.CryptEncodeObjectEx((uint)EncodingTypes.PKCS_7_ASN_ENCODING | (uint)EncodingTypes.X509_ASN_ENCODING, (uint)LPSTR.X509_CERT, bufferPtr, (uint)EncodeObjectFlags.NONE, IntPtr.Zero, encodedCSR, ref bufferLen) == false)
                     {
                         throw new PKCS11Exception("CryptEncodeObjectEx(2) failed", PKCS11ReturnCode.FUNCTION_FAILED);
                     }
                 }
 
-                outCSR = outputPtr;
+                outCSR = encodedCSR;
 
             }
             catch (Exception e)
@@ -1399,21 +1398,21 @@ namespace HSPKCS11Utils
             }
             catch (Exception e)
             {
-                String s = null;
+                String errMsg = null;
                 tmpArray = null;
 
                 if (e.GetType() == typeof(PKCS11Exception))
                 {
                     ckRes = (e as PKCS11Exception).returnCode;
-                    s = "PKCS#11 Exception Occurred - " + e.Message;
+                    errMsg = "PKCS#11 Exception Occurred - " + e.Message;
                 }
                 else
                 {
                     ckRes = PKCS11ReturnCode.EXCEPTION_OCCURRED;
-                    s = "Exception Occurred - " + e.Message + ".";
+                    errMsg = "Exception Occurred - " + e.Message + ".";
                 }
 
-                _logger.Error(s);
+                _logger.Error(errMsg);
             }
             finally
             {
@@ -1463,21 +1462,21 @@ namespace HSPKCS11Utils
             }
             catch (Exception e)
             {
-                string s = null;
+                string errMsg = null;
                 tmpPubKey = null;
 
                 if (e.GetType() == typeof(PKCS11Exception))
                 {
                     ckRes = (e as PKCS11Exception).returnCode;
-                    s = "PKCS#11 Exception Occurred - " + e.Message;
+                    errMsg = "PKCS#11 Exception Occurred - " + e.Message;
                 }
                 else
                 {
                     ckRes = PKCS11ReturnCode.EXCEPTION_OCCURRED;
-                    s = "Exception Occurred - " + e.Message + ".";
+                    errMsg = "Exception Occurred - " + e.Message + ".";
                 }
 
-                _logger.Error(s);
+                _logger.Error(errMsg);
             }
             finally
             {
@@ -1513,21 +1512,21 @@ namespace HSPKCS11Utils
             }
             catch (Exception e)
             {
-                String s = null;
+                String errMsg = null;
                 tmpX509Cert = null;
 
                 if (e.GetType() == typeof(PKCS11Exception))
                 {
                     ckRes = (e as PKCS11Exception).returnCode;
-                    s = "PKCS#11 Exception Occurred - " + e.Message;
+                    errMsg = "PKCS#11 Exception Occurred - " + e.Message;
                 }
                 else
                 {
                     ckRes = PKCS11ReturnCode.EXCEPTION_OCCURRED;
-                    s = "Exception Occurred - " + e.Message + ".";
+                    errMsg = "Exception Occurred - " + e.Message + ".";
                 }
 
-                _logger.Error(s);
+                _logger.Error(errMsg);
             }
             finally
             {
@@ -2161,8 +2160,8 @@ namespace HSPKCS11Utils
                 // the wrapper left in them.
                 if(retCode == PKCS11ReturnCode.OK)
                 {
-                    int modulusTmp  = -1;
-                    int exponentTmp = -1;
+                    int modulusIndex  = -1;
+                    int exponentIndex = -1;
 
                     retPubKey = PKCS11CKAUtils.createPublicKeyAttributesTemplate();
 
@@ -2175,20 +2174,20 @@ namespace HSPKCS11Utils
                     for (int i = 0; i < retPubKey.Length; i++)
                     {
                         if (retPubKey[i].type == CK_ATTRIBUTE_TYPE.CKA_MODULUS)
-                            modulusTmp = i;
+                            modulusIndex = i;
 
                         if (retPubKey[i].type == CK_ATTRIBUTE_TYPE.CKA_PUBLIC_EXPONENT)
-                            exponentTmp = i;
+                            exponentIndex = i;
                     }
 
-                    if (modulusTmp == -1)
+                    if (modulusIndex == -1)
                         throw new PKCS11Exception("Failed to find Attribute Type of CKA_MODULUS", PKCS11ReturnCode.ATTRIBUTE_VALUE_INVALID);
 
-                    if (exponentTmp == -1)
+                    if (exponentIndex == -1)
                         throw new PKCS11Exception("Failed to find Attribute Type of CKA_PUBLIC_EXPONENT", PKCS11ReturnCode.ATTRIBUTE_VALUE_INVALID);
 
 
-                    retCode = createASN1DERPublicKey(retPubKey[modulusTmp], retPubKey[exponentTmp], out pASN1PublicKey);
+                    retCode = createASN1DERPublicKey(retPubKey[modulusIndex], retPubKey[exponentIndex], out pASN1PublicKey);
                     if (retCode != PKCS11ReturnCode.OK)                    
                         throw new PKCS11Exception("Failed to create ASN1 Public Key representation", retCode);
                     
@@ -2249,7 +2248,7 @@ namespace HSPKCS11Utils
             try
             {
 
-                if (keyPairDetails.keyPairType == P11KeyPairType.UNKNOWN || keyPairDetails.keyPairSize == 0 || keyPairDetails.P11KeyType == P11KeyType.UNKNOWN)
+                if (keyPairDetails.keyPairType == P11KeyPairType.UNKNOWN || keyPairDetails.keyPairSize == P11KeyPairSize.UNKNOWN || keyPairDetails.P11KeyType == P11KeyType.UNKNOWN)
                     throw new PKCS11Exception("One or more Key Pair Details are invalid", PKCS11ReturnCode.ARGUMENTS_BAD);
 
 
@@ -2355,7 +2354,7 @@ namespace HSPKCS11Utils
             outPrivateTemplate = null;
             try
             {
-                if (keyPairDetails.keyPairType == P11KeyPairType.UNKNOWN || keyPairDetails.keyPairSize == 0 || keyPairDetails.P11KeyType == P11KeyType.UNKNOWN)
+                if (keyPairDetails.keyPairType == P11KeyPairType.UNKNOWN || keyPairDetails.keyPairSize == P11KeyPairSize.UNKNOWN || keyPairDetails.P11KeyType == P11KeyType.UNKNOWN)
                     throw new PKCS11Exception("One or more Key Pair Details are invalid", PKCS11ReturnCode.ARGUMENTS_BAD);
 
 
@@ -2585,7 +2584,7 @@ namespace HSPKCS11Utils
 
                 objHandles = new uint[MAX_OBJECT_COUNT];
 
-                retCode = wrapper.C_FindObjects(hSession, objHandles, (uint)MAX_OBJECT_COUNT, ref objCount);
+                retCode = wrapper.C_FindObjects(hSession, objHandles, MAX_OBJECT_COUNT, ref objCount);
                 // Zero objects becomes KEY_NOT_EXIST, while a failed call throws. Callers treat
                 // KEY_NOT_EXIST as an empty card.
                 if ((retCode != PKCS11ReturnCode.OK) || (objCount == 0))
@@ -2715,7 +2714,7 @@ namespace HSPKCS11Utils
             PKCS11ReturnCode                retCode                 = PKCS11ReturnCode.OK;
             bool                            addObj                  = false;
             PKCS11ObjectContainer           p11Object               = null;
-            CK_ATTRIBUTE[]                  retVal                  = null;
+            CK_ATTRIBUTE[]                  attribArray                  = null;
             CK_ATTRIBUTE[]                  attribTemplateInitial   = PKCS11CKAUtils.createAllAttributesTemplate();
 
             List<PKCS11ObjectContainer>     rtnObjects  = null;
@@ -2738,7 +2737,7 @@ namespace HSPKCS11Utils
 
                 objHandles = new uint[MAX_OBJECT_COUNT];
 
-                retCode = wrapper.C_FindObjects(hSession, objHandles, (uint)MAX_OBJECT_COUNT, ref objCount);
+                retCode = wrapper.C_FindObjects(hSession, objHandles, MAX_OBJECT_COUNT, ref objCount);
                 if ((retCode != PKCS11ReturnCode.OK) || (objCount == 0))
                 {
                     if((retCode == PKCS11ReturnCode.OK) && (objCount == 0))
@@ -2760,24 +2759,24 @@ namespace HSPKCS11Utils
                         int index = 0;
                         for (index = 0; index < attribTemplateInitial.Count(); index++)
                         {
-                            retVal = new CK_ATTRIBUTE[1] { attribTemplateInitial[index] };
-                            retCode = wrapper.C_GetAttributeValue(hSession, handle, retVal, 1);
+                            attribArray = new CK_ATTRIBUTE[1] { attribTemplateInitial[index] };
+                            retCode = wrapper.C_GetAttributeValue(hSession, handle, attribArray, 1);
                             if (retCode == PKCS11ReturnCode.OK)
                             {
-                                if(retVal[0].ulValueLen > 0) // Some smart cards report object attributes that are not compliant with the PKCS#11 spec (e.g. Feitian VSeal - a CKA_CLASS attribute need not always be returned for all obejcts/handles). Handling this particular scenario not implemented
+                                if(attribArray[0].ulValueLen > 0) // Some smart cards report object attributes that are not compliant with the PKCS#11 spec (e.g. Feitian VSeal - a CKA_CLASS attribute need not always be returned for all obejcts/handles). Handling this particular scenario not implemented
                                 {
-                                    retVal[0].pValue = HSUtils.UnmanagedMemoryUtils.AllocateMemory((int)retVal[0].ulValueLen);
+                                    attribArray[0].pValue = HSUtils.UnmanagedMemoryUtils.AllocateMemory((int)attribArray[0].ulValueLen);
 
-                                    retCode = wrapper.C_GetAttributeValue(hSession, handle, retVal, 1);
+                                    retCode = wrapper.C_GetAttributeValue(hSession, handle, attribArray, 1);
                                     if (retCode == PKCS11ReturnCode.OK)
                                     {
                                         if (searchClasses != null)
                                         {
-                                            if ((retVal[0].type == CK_ATTRIBUTE_TYPE.CKA_CLASS) && (retVal[0].pValue != IntPtr.Zero))
+                                            if ((attribArray[0].type == CK_ATTRIBUTE_TYPE.CKA_CLASS) && (attribArray[0].pValue != IntPtr.Zero))
                                             {
                                                 for (int j = 0; j < searchClasses.Count(); j++)
                                                 {
-                                                    if ((int)searchClasses[j] == BitConverter.ToInt32(ConversionUtilities.IntPtrToByteArray(retVal[0].pValue, (int)retVal[0].ulValueLen), 0))
+                                                    if ((int)searchClasses[j] == BitConverter.ToInt32(ConversionUtilities.IntPtrToByteArray(attribArray[0].pValue, (int)attribArray[0].ulValueLen), 0))
                                                     {
                                                         p11Object = new PKCS11ObjectContainer(handle);
 
@@ -2791,16 +2790,16 @@ namespace HSPKCS11Utils
                                             {
                                                 if (p11Object != null) // probably redundant. Ensure that container object is not null
                                                 {
-                                                    p11Object.addCK_ATTRIBUTE(ref retVal[0]);
+                                                    p11Object.addCK_ATTRIBUTE(ref attribArray[0]);
                                                 }
                                             }
                                             else // no search class entry found - filter out current attribute by destructing it
                                             {
-                                                if (retVal[0].pValue != IntPtr.Zero)
-                                                    UnmanagedMemoryUtils.FreeMemory(ref retVal[0].pValue);
+                                                if (attribArray[0].pValue != IntPtr.Zero)
+                                                    UnmanagedMemoryUtils.FreeMemory(ref attribArray[0].pValue);
 
-                                                retVal[0].pValue = IntPtr.Zero;
-                                                retVal[0].ulValueLen = 0;
+                                                attribArray[0].pValue = IntPtr.Zero;
+                                                attribArray[0].ulValueLen = 0;
                                                 break; // don't search any other attributes in the template - consider this object not suitable - move to the next object
                                             }
 
@@ -2808,17 +2807,17 @@ namespace HSPKCS11Utils
                                         else
                                         {
                                             if (p11Object != null)
-                                                p11Object.addCK_ATTRIBUTE(ref retVal[0]);
+                                                p11Object.addCK_ATTRIBUTE(ref attribArray[0]);
                                         }
 
-                                        if (retVal[0].pValue != IntPtr.Zero)
-                                            UnmanagedMemoryUtils.FreeMemory(ref retVal[0].pValue);
+                                        if (attribArray[0].pValue != IntPtr.Zero)
+                                            UnmanagedMemoryUtils.FreeMemory(ref attribArray[0].pValue);
 
-                                        retVal[0].pValue = IntPtr.Zero;
-                                        retVal[0].ulValueLen = 0;
+                                        attribArray[0].pValue = IntPtr.Zero;
+                                        attribArray[0].ulValueLen = 0;
                                     }
                                     else
-                                        UnmanagedMemoryUtils.FreeMemory(ref retVal[0].pValue);
+                                        UnmanagedMemoryUtils.FreeMemory(ref attribArray[0].pValue);
                                 }
                             }
                             else
@@ -2996,7 +2995,7 @@ namespace HSPKCS11Utils
         public static PKCS11ReturnCode getObjectAttributesByObjectContainer(PKCS11Wrapper wrapper, uint hSession, CK_ATTRIBUTE[] attribTemplate, P11ATTRIBSRCH options, ref PKCS11ObjectContainer P11Object)
         {
             PKCS11ReturnCode        retCode     = PKCS11ReturnCode.OK;
-            CK_ATTRIBUTE[]          retVal      = null;
+            CK_ATTRIBUTE[]          attribArray      = null;
             PKCS11ObjectContainer   out_Obj     = null;
             List<CK_ATTRIBUTE>      tmpAttrList = null;
 
@@ -3028,30 +3027,30 @@ namespace HSPKCS11Utils
                     attribTemplate[index].ulValueLen = 0;
                     attribTemplate[index].pValue = IntPtr.Zero;
 
-                    retVal = new CK_ATTRIBUTE[] { attribTemplate[index] };
-                    retCode = wrapper.C_GetAttributeValue(hSession, P11Object.getObjectHandle(), retVal, 1);
+                    attribArray = new CK_ATTRIBUTE[] { attribTemplate[index] };
+                    retCode = wrapper.C_GetAttributeValue(hSession, P11Object.getObjectHandle(), attribArray, 1);
 
-                    if (retCode == PKCS11ReturnCode.OK && retVal[0].ulValueLen > 0)
+                    if (retCode == PKCS11ReturnCode.OK && attribArray[0].ulValueLen > 0)
                     {
-                        retVal[0].pValue = HSUtils.UnmanagedMemoryUtils.AllocateMemory((int)retVal[0].ulValueLen);
+                        attribArray[0].pValue = HSUtils.UnmanagedMemoryUtils.AllocateMemory((int)attribArray[0].ulValueLen);
 
 
-                        retCode = wrapper.C_GetAttributeValue(hSession, P11Object.getObjectHandle(), retVal, 1);
+                        retCode = wrapper.C_GetAttributeValue(hSession, P11Object.getObjectHandle(), attribArray, 1);
                         if (retCode == PKCS11ReturnCode.OK)
                         {
                             if (out_Obj == null)
                                 out_Obj = new PKCS11ObjectContainer(P11Object.getObjectHandle());
 
-                            retCode = out_Obj.addCK_ATTRIBUTE(ref retVal[0]);
+                            retCode = out_Obj.addCK_ATTRIBUTE(ref attribArray[0]);
                             if (retCode != PKCS11ReturnCode.OK)
                                 NLog.LogManager.GetCurrentClassLogger()?.Error("Failed to add CK_ATTRIBUTE t PCKS11 Object Container. Error Code - " + PKCS11.ErrorString(retCode));
                         }
                     }
 
-                    if (retVal[0].pValue != IntPtr.Zero)
+                    if (attribArray[0].pValue != IntPtr.Zero)
                     {
-                        HSUtils.UnmanagedMemoryUtils.FreeMemory(ref retVal[0].pValue);
-                        retVal[0].pValue = IntPtr.Zero;
+                        HSUtils.UnmanagedMemoryUtils.FreeMemory(ref attribArray[0].pValue);
+                        attribArray[0].pValue = IntPtr.Zero;
                     }
                 }
 
@@ -3117,7 +3116,7 @@ namespace HSPKCS11Utils
         public static PKCS11ReturnCode getObjectAttributesByObjectHandle(PKCS11Wrapper wrapper, uint hSession, uint hObject, CK_ATTRIBUTE[] attribTemplate, ref PKCS11ObjectContainer P11Object)
         {
             PKCS11ReturnCode retCode = PKCS11ReturnCode.OK;
-            CK_ATTRIBUTE[]          retVal = null;
+            CK_ATTRIBUTE[]          attribArray = null;
             PKCS11ObjectContainer   out_Obj = null;
 
             try
@@ -3144,34 +3143,34 @@ namespace HSPKCS11Utils
                     attribTemplate[index].pValue = IntPtr.Zero;
                     attribTemplate[index].ulValueLen = 0;
 
-                    retVal = new CK_ATTRIBUTE[] { attribTemplate[index] };
-                    retCode = wrapper.C_GetAttributeValue(hSession, hObject, retVal, 1) ;
+                    attribArray = new CK_ATTRIBUTE[] { attribTemplate[index] };
+                    retCode = wrapper.C_GetAttributeValue(hSession, hObject, attribArray, 1) ;
 
-                    if (retCode == PKCS11ReturnCode.OK && retVal[0].ulValueLen > 0) // Attributes that cannot be retrieved are skipped
+                    if (retCode == PKCS11ReturnCode.OK && attribArray[0].ulValueLen > 0) // Attributes that cannot be retrieved are skipped
                     {
-                        retVal[0].pValue = HSUtils.UnmanagedMemoryUtils.AllocateMemory((int)retVal[0].ulValueLen);
+                        attribArray[0].pValue = HSUtils.UnmanagedMemoryUtils.AllocateMemory((int)attribArray[0].ulValueLen);
                         
 
-                        retCode = wrapper.C_GetAttributeValue(hSession, hObject, retVal, 1);
+                        retCode = wrapper.C_GetAttributeValue(hSession, hObject, attribArray, 1);
                         if (retCode == PKCS11ReturnCode.OK)
                         {
                             if (out_Obj == null)
                                 out_Obj = new PKCS11ObjectContainer(hObject);
 
-                            retCode = out_Obj.addCK_ATTRIBUTE(ref retVal[0]);
+                            retCode = out_Obj.addCK_ATTRIBUTE(ref attribArray[0]);
 
                             if (retCode != PKCS11ReturnCode.OK)
                                 NLog.LogManager.GetCurrentClassLogger()?.Error("Failed to add CK_ATTRIBUTE to Container Object. Error Code - " + PKCS11.ErrorString(retCode));
                         }
                     }
 
-                    if (retVal[0].pValue != IntPtr.Zero)
+                    if (attribArray[0].pValue != IntPtr.Zero)
                     {
-                        HSUtils.UnmanagedMemoryUtils.FreeMemory(ref retVal[0].pValue);
-                        retVal[0].pValue = IntPtr.Zero;
+                        HSUtils.UnmanagedMemoryUtils.FreeMemory(ref attribArray[0].pValue);
+                        attribArray[0].pValue = IntPtr.Zero;
                     }
 
-                    retVal[0].ulValueLen = 0;
+                    attribArray[0].ulValueLen = 0;
                 }
 
                 // Complete
@@ -3211,7 +3210,7 @@ namespace HSPKCS11Utils
         public static PKCS11ReturnCode getObjectAttributesByObjectHandle(PKCS11Wrapper wrapper, uint hSession, uint hObject, CK_ATTRIBUTE?[] attribTemplate, ref PKCS11ObjectContainer P11Object)
         {
             PKCS11ReturnCode retCode = PKCS11ReturnCode.OK;
-            CK_ATTRIBUTE[]          retVal = null;
+            CK_ATTRIBUTE[]          attribArray = null;
             PKCS11ObjectContainer   out_Obj = null;
 
             try
@@ -3237,34 +3236,34 @@ namespace HSPKCS11Utils
                 {
                     attribTemplate[index]?.clearValue();
 
-                    retVal = new CK_ATTRIBUTE[] { attribTemplate[index].Value };
-                    retCode = wrapper.C_GetAttributeValue(hSession, hObject, retVal, 1);
+                    attribArray = new CK_ATTRIBUTE[] { attribTemplate[index].Value };
+                    retCode = wrapper.C_GetAttributeValue(hSession, hObject, attribArray, 1);
 
-                    if (retCode == PKCS11ReturnCode.OK && retVal[0].ulValueLen > 0) // Attributes that cannot be retrieved are skipped
+                    if (retCode == PKCS11ReturnCode.OK && attribArray[0].ulValueLen > 0) // Attributes that cannot be retrieved are skipped
                     {
-                        retVal[0].pValue = HSUtils.UnmanagedMemoryUtils.AllocateMemory((int)retVal[0].ulValueLen);
+                        attribArray[0].pValue = HSUtils.UnmanagedMemoryUtils.AllocateMemory((int)attribArray[0].ulValueLen);
 
 
-                        retCode = wrapper.C_GetAttributeValue(hSession, hObject, retVal, 1);
+                        retCode = wrapper.C_GetAttributeValue(hSession, hObject, attribArray, 1);
                         if (retCode == PKCS11ReturnCode.OK)
                         {
                             if (out_Obj == null)
                                 out_Obj = new PKCS11ObjectContainer(hObject);
 
-                            retCode = out_Obj.addCK_ATTRIBUTE(ref retVal[0]);
+                            retCode = out_Obj.addCK_ATTRIBUTE(ref attribArray[0]);
 
                             if (retCode != PKCS11ReturnCode.OK)
                                 NLog.LogManager.GetCurrentClassLogger()?.Error("Failed to add CK_ATTRIBUTE to Container Object. Error Code - " + PKCS11.ErrorString(retCode));
                         }
                     }
 
-                    if (retVal[0].pValue != IntPtr.Zero)
+                    if (attribArray[0].pValue != IntPtr.Zero)
                     {
-                        HSUtils.UnmanagedMemoryUtils.FreeMemory(ref retVal[0].pValue);
-                        retVal[0].pValue = IntPtr.Zero;
+                        HSUtils.UnmanagedMemoryUtils.FreeMemory(ref attribArray[0].pValue);
+                        attribArray[0].pValue = IntPtr.Zero;
                     }
 
-                    retVal[0].ulValueLen = 0;
+                    attribArray[0].ulValueLen = 0;
                 }
 
                 // Complete
@@ -3534,9 +3533,9 @@ namespace HSPKCS11Utils
 
                 foreach (SCardInfo item in scardInfoList)
                 {
-                    foreach (ICardInterface item2  in item.CardInterfaces.Interfaces)
+                    foreach (ICardInterface cardInterface in item.CardInterfaces.Interfaces)
                     {
-                        retCode = getP11SupportedCardByATRForFirstReaderWithSmartCardPresent(item2.ATRArray, initArg, out foundSupportCard, onRequiredSmartCardDetected);
+                        retCode = getP11SupportedCardByATRForFirstReaderWithSmartCardPresent(cardInterface.ATRArray, initArg, out foundSupportCard, onRequiredSmartCardDetected);
                         if (retCode == HSPKCS11Wrapper.PKCS11ReturnCode.OK)
                         {
                             hasFoundCard = true;
@@ -3609,9 +3608,9 @@ namespace HSPKCS11Utils
 
                 foreach (SCardInfo item in scardInfoList)
                 {
-                    foreach (ICardInterface item2 in item.CardInterfaces.Interfaces)
+                    foreach (ICardInterface cardInterface in item.CardInterfaces.Interfaces)
                     {
-                        retCode = getP11SupportedCardByATRForFirstReaderWithSmartCardPresent(item2.ATRArray, initArg, out foundSupportCard, onRequiredSmartCardDetected);
+                        retCode = getP11SupportedCardByATRForFirstReaderWithSmartCardPresent(cardInterface.ATRArray, initArg, out foundSupportCard, onRequiredSmartCardDetected);
                         if (retCode == HSPKCS11Wrapper.PKCS11ReturnCode.OK)
                         {
                             hasFoundCard = true;
@@ -3682,9 +3681,9 @@ namespace HSPKCS11Utils
 
                 foreach (SCardInfo item in scardInfoList)
                 {
-                    foreach (ICardInterface item2 in item.CardInterfaces.Interfaces)
+                    foreach (ICardInterface cardInterface in item.CardInterfaces.Interfaces)
                     {
-                        retCode = getP11SupportedCardByATRForFirstReaderWithSmartCardPresent(item2.ATRArray, initArg, out foundSupportCard, onRequiredSmartCardDetected);
+                        retCode = getP11SupportedCardByATRForFirstReaderWithSmartCardPresent(cardInterface.ATRArray, initArg, out foundSupportCard, onRequiredSmartCardDetected);
                         if (retCode == HSPKCS11Wrapper.PKCS11ReturnCode.OK)
                         {
                             hasFoundCard = true;
@@ -4273,10 +4272,10 @@ namespace HSPKCS11Utils
                     throw new PKCS11Exception("C_GetSlotList returned no active Smart Card Readers with a Smart Card present!", HSPKCS11Wrapper.PKCS11ReturnCode.SLOT_LIST_EMPTY);
 
 
-                for (int item = 0; item < slotCountP11; item++)
+                for (int slotIndex = 0; slotIndex < slotCountP11; slotIndex++)
                 {
                     chosenSlotInfo  = new CK_SLOT_INFO();
-                    retCode         = wrapper.C_GetSlotInfo(slotArrayP11[item], ref chosenSlotInfo);
+                    retCode         = wrapper.C_GetSlotInfo(slotArrayP11[slotIndex], ref chosenSlotInfo);
 
                     if (retCode != HSPKCS11Wrapper.PKCS11ReturnCode.OK)
                     {
@@ -4288,7 +4287,7 @@ namespace HSPKCS11Utils
                     // description.
                     if (chosenSlotInfo.slotDescription.Trim() == readerName)
                     {
-                        selectedSlot = slotArrayP11[item];
+                        selectedSlot = slotArrayP11[slotIndex];
 
                         chosenTokenInfo  = new CK_TOKEN_INFO();
                         retCode          = wrapper.C_GetTokenInfo(selectedSlot, ref chosenTokenInfo);
