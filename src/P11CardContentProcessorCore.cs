@@ -137,7 +137,7 @@ namespace HSPKCS11Utils
             {
                 // Reached after InitializeProcessor failed or an earlier uninitialize. This
                 // returns PKCS11NotLoaded, yet the finally block still resets the state.
-                if (_activeP11Wrapper == null || _activeP11Wrapper?.isP11LibraryLoaded == false)
+                if (_activeP11Wrapper == null || _activeP11Wrapper.isP11LibraryLoaded == false)
                 {
                     throw new PKCS11Exception("PKCS11 library not loaded", PKCS11ReturnCode.PKCS11NotLoaded);
                 }
@@ -353,7 +353,7 @@ namespace HSPKCS11Utils
         {
             PKCS11ReturnCode retVal = PKCS11ReturnCode.CKR_OK;
 
-            byte[] refr1 = null;
+            byte[] objectAssociationID = null;
 
             P11CardContentEntry contEntry = null;
 
@@ -380,7 +380,7 @@ namespace HSPKCS11Utils
                     throw new PKCS11Exception("PKCS11 Object Container is invalid", PKCS11ReturnCode.InvalidArguments);
                 }
 
-                retVal = OnProcessContentEntrySearchRequestGetComparisionAssociationID(wrapper, tokenDetails, session, associationID, searchCriteria, ref objCont, out refr1);
+                retVal = OnProcessContentEntrySearchRequestGetComparisionAssociationID(wrapper, tokenDetails, session, associationID, searchCriteria, ref objCont, out objectAssociationID);
                 if (retVal != PKCS11ReturnCode.CKR_OK)
                 {
                     throw new PKCS11Exception("onProcessContentEntrySearchRequestGetComparisionAssociationID failed", retVal);
@@ -390,7 +390,7 @@ namespace HSPKCS11Utils
                 // Association ID - else enumerate all associations
                 if ((searchCriteria & P11CONTENTSRCH.GET_CONTENT_MASK).HasFlag(P11CONTENTSRCH.FILTER_CONTENT))
                 {
-                    retVal = OnFilterAssociationID(wrapper, tokenDetails, refr1);
+                    retVal = OnFilterAssociationID(wrapper, tokenDetails, objectAssociationID);
                     if (retVal != PKCS11ReturnCode.CKR_OK)
                     {
                         contentEntry = null;
@@ -425,27 +425,25 @@ namespace HSPKCS11Utils
                     {
                         // A non-OK match result is not thrown. It falls through the check below
                         // and is returned to the caller, with contentEntry still null.
-                        retVal = AssociationIDMatch(refr1, associationID, searchCriteria);
+                        retVal = AssociationIDMatch(objectAssociationID, associationID, searchCriteria);
                     }
 
                     if (retVal == PKCS11ReturnCode.CKR_OK)
                     {
-                        // This is passed the caller's associationID rather than refr1, so during a
-                        // full enumeration it receives null.
+                        // This is passed the caller's associationID rather than objectAssociationID,
+                        // so during a full enumeration it receives null.
                         retVal = GetAssociationReferenceForContentEntryObject(wrapper, tokenDetails, session, associationID, ref objCont, out associationReference);
+                        if (retVal != PKCS11ReturnCode.CKR_OK)
                         {
-                            if (retVal != PKCS11ReturnCode.CKR_OK)
-                            {
-                                throw new PKCS11Exception("getAssociationReferenceForContentEntryObject failed", retVal);
-                            }
+                            throw new PKCS11Exception("getAssociationReferenceForContentEntryObject failed", retVal);
                         }
 
                         contEntry = new P11CardContentEntry();
 
-                        // refr1 is the ID taken from the container object itself. It becomes the
-                        // entry's association ID even when the caller searched by a different form
-                        // of ID.
-                        contEntry.associationID = refr1;
+                        // objectAssociationID is the ID taken from the container object itself. It
+                        // becomes the entry's association ID even when the caller searched by a
+                        // different form of ID.
+                        contEntry.associationID = objectAssociationID;
 
                         contEntry.containerObject = objCont;
 
@@ -1016,7 +1014,7 @@ namespace HSPKCS11Utils
 
             bool bToken = true;
 
-            bool bModifiable = false;
+            bool bPrivate = false;
 
             CK_ATTRIBUTE? cka = null;
 
@@ -1026,7 +1024,7 @@ namespace HSPKCS11Utils
 
             IntPtr hCert = IntPtr.Zero;
 
-            uint intValue = (uint)CK_OBJECT.CKO_CERTIFICATE;
+            uint certificateClass = (uint)CK_OBJECT.CKO_CERTIFICATE;
 
             outX509CertTemplate = null;
 
@@ -1054,9 +1052,9 @@ namespace HSPKCS11Utils
                 hCert = CryptoAPI.CertCreateCertificateContext(CryptoAPIDefine.X509_ASN_ENCODING | CryptoAPIDefine.PKCS_7_ASN_ENCODING, ASN1CertData, (uint)ASN1CertData.Length);
                 if (hCert == IntPtr.Zero)
                 {
-                    int i = Utilities.GetLastError();
+                    int lastError = Utilities.GetLastError();
 
-                    throw new PKCS11Exception("CertCreateCertificateContext failed. " + Utilities.GetLastErrorMessage(i), PKCS11ReturnCode.GeneralError);
+                    throw new PKCS11Exception("CertCreateCertificateContext failed. " + Utilities.GetLastErrorMessage(lastError), PKCS11ReturnCode.GeneralError);
                 }
 
                 // Issuer, serial number and subject are copied from the decoded context while
@@ -1067,7 +1065,7 @@ namespace HSPKCS11Utils
                 }
 
                 cka = null;
-                retVal = PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_CLASS, intValue, out cka);
+                retVal = PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_CLASS, certificateClass, out cka);
                 if (retVal != PKCS11ReturnCode.CKR_OK)
                 {
                     throw new PKCS11Exception("Failed to create CKA_TOKEN attribute", retVal);
@@ -1085,9 +1083,9 @@ namespace HSPKCS11Utils
                 tempTemplate[1] = cka;
 
                 cka = null;
-                // bModifiable is false, so the certificate object is created with CKA_PRIVATE
+                // bPrivate is false, so the certificate object is created with CKA_PRIVATE
                 // false and can be read without logging in.
-                retVal = PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_PRIVATE, bModifiable, out cka);
+                retVal = PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_PRIVATE, bPrivate, out cka);
                 if (retVal != PKCS11ReturnCode.CKR_OK)
                 {
                     throw new PKCS11Exception("Failed to create CKA_MODIFIABLE attribute", retVal);
@@ -1223,13 +1221,11 @@ namespace HSPKCS11Utils
                 // there is no CN, so a missing name gives an empty string and never throws.
                 // Example: Subject "CN=Ann, O=X" with Issuer "CN=CA, O=Org" gives "Ann's Org ID".
                 // With no issuer O it gives "Ann's ID".
-                string reExpress = "CN=([^\\,]{0,})|$";
-
-                string nvp = Regex.Match(x509Cert.Subject, reExpress).Groups[1].ToString();
+                string commonName = Regex.Match(x509Cert.Subject, "CN=([^\\,]{0,})|$").Groups[1].ToString();
 
                 string org = Regex.Match(x509Cert.Issuer, "O=([^\\,]{0,})|$").Groups[1].ToString();
 
-                string label = nvp + "\'s";
+                string label = commonName + "\'s";
 
                 if (!string.IsNullOrWhiteSpace(org))
                 {

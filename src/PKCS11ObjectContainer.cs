@@ -17,7 +17,7 @@ namespace HSPKCS11Utils
         /// <summary>
         /// Return code used when no attribute matches the given type or value
         /// </summary>
-        private const PKCS11ReturnCode ATTRIBUTE_NOT_FOUND = unchecked((PKCS11ReturnCode)0x800003F3);
+        private const PKCS11ReturnCode ATTRIBUTE_NOT_FOUND = (PKCS11ReturnCode)0x800003F3;
 
         /// <summary>
         /// Object Handle
@@ -71,14 +71,8 @@ namespace HSPKCS11Utils
         /// <returns></returns>
         public CK_OBJECT getClassType()
         {
-            // Both paths return the stored value, which is the 0xffffffff marker until a CKA_CLASS
-            // attribute has been added.
-            if (m_classValue != (CK_OBJECT)0xffffffff)
-            {
-                return m_classValue;
-            }
-
-            return (CK_OBJECT)0xffffffff;
+            // The stored value is the 0xffffffff marker until a CKA_CLASS attribute has been added.
+            return m_classValue;
         }
 
         /// <summary>
@@ -256,10 +250,10 @@ namespace HSPKCS11Utils
             attrib = null;
             try
             {
-                CK_ATTRIBUTE_CLASS _attribClass = null;
+                CK_ATTRIBUTE_CLASS attribClass = null;
 
                 // Use Find to check if the list contains an attribute of given attrib type
-                _attribClass = m_objAttributes.Find(delegate(CK_ATTRIBUTE_CLASS pAttrib)
+                attribClass = m_objAttributes.Find(delegate(CK_ATTRIBUTE_CLASS pAttrib)
                         {
                             if (pAttrib.type == attribType)
                             {
@@ -270,10 +264,10 @@ namespace HSPKCS11Utils
                         }
                     );
 
-                if (_attribClass != null)
+                if (attribClass != null)
                 {
                     // The returned structure is built by toStruct from the stored attribute.
-                    returnCode = _attribClass.toStruct(out attrib);
+                    returnCode = attribClass.toStruct(out attrib);
                     if (returnCode != PKCS11ReturnCode.CKR_OK)
                     {
                         throw new PKCS11Exception(
@@ -740,10 +734,10 @@ namespace HSPKCS11Utils
 
             try
             {
-                CK_ATTRIBUTE_CLASS _attribClass = null;
+                CK_ATTRIBUTE_CLASS attribClass = null;
 
                 // Use Find to check if the list contains an attribute of given attrib type
-                _attribClass = m_objAttributes.Find(delegate(CK_ATTRIBUTE_CLASS pAttribClass)
+                attribClass = m_objAttributes.Find(delegate(CK_ATTRIBUTE_CLASS pAttribClass)
                         {
                             if (pAttribClass.type == attribType)
                             {
@@ -754,7 +748,7 @@ namespace HSPKCS11Utils
                         }
                     );
 
-                if (_attribClass != null)
+                if (attribClass != null)
                 {
                     // Match Full value
                     if ((options & P11ATTRIBVALSRCH.FULL) == P11ATTRIBVALSRCH.FULL ||
@@ -763,17 +757,17 @@ namespace HSPKCS11Utils
                         // A length check comes before reading the buffer. This avoids copying
                         // unmanaged memory when the sizes already differ: for example, a 4-byte
                         // stored value never matches a 1-byte bool.
-                        if (_attribClass.ulValueLen == valSz)
+                        if (attribClass.ulValueLen == valSz)
                         {
                             // Convert the IntPtr buffer to bye array and then
                             // use SequenceEqual to compare two byte arrays
-                            if (_attribClass.pValue.IntPtrToByteArray((int)
-                                    _attribClass.ulValueLen).SequenceEqual(val.Take(valSz)))
+                            if (attribClass.pValue.IntPtrToByteArray((int)
+                                    attribClass.ulValueLen).SequenceEqual(val.Take(valSz)))
                             {
                                 attrib = null;
                                 // On a match, the returned structure comes from toStruct on the
                                 // stored attribute.
-                                returnCode = _attribClass.toStruct(out attrib);
+                                returnCode = attribClass.toStruct(out attrib);
                                 if (returnCode != PKCS11ReturnCode.CKR_OK)
                                 {
                                     throw new PKCS11Exception(
@@ -796,11 +790,11 @@ namespace HSPKCS11Utils
                     {
                         // Convert the IntPtr buffer to bye array and then
                         // use SequenceEqual to compare its first valSz bytes
-                        if (_attribClass.pValue.IntPtrToByteArray((int)
-                                _attribClass.ulValueLen).Take(valSz).SequenceEqual(val.Take(valSz)))
+                        if (attribClass.pValue.IntPtrToByteArray((int)
+                                attribClass.ulValueLen).Take(valSz).SequenceEqual(val.Take(valSz)))
                         {
                             attrib = null;
-                            returnCode = _attribClass.toStruct(out attrib);
+                            returnCode = attribClass.toStruct(out attrib);
                             if (returnCode != PKCS11ReturnCode.CKR_OK)
                             {
                                 throw new PKCS11Exception(
