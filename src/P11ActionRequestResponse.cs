@@ -13,12 +13,7 @@ namespace HSPKCS11Utils
         public CK_C_INITIALIZE_ARGS initArgs;
         public string pin;
         public P11SupportedCard supportedCard;
-        /// <summary>
-        /// The two assignments before clear() are repeated inside it.
-        /// </summary>
         public P11ActionRequestResponse() {
-            pin = "";
-            pinType = CK_USER_TYPE.UNAVAILABLE_INFORMATION;
             clear();
         }
         public void clear() {

@@ -26,7 +26,7 @@ namespace HSPKCS11Utils {
 
             PKCS11ReturnCode returnCode = PKCS11ReturnCode.CKR_OK;
             CK_ATTRIBUTE? attribute = null;
-            byte[] slotID = null;
+            byte[] labelBytes = null;
             outAssociationID = null;
             try {
                 if (wrapper == null) throw new PKCS11Exception("PKCS11 Wrapper Object is invalid", PKCS11ReturnCode.CKR_ARGUMENTS_BAD);
@@ -36,10 +36,10 @@ namespace HSPKCS11Utils {
                 returnCode = objCont.findAttribute(CK_ATTRIBUTE_TYPE.CKA_LABEL, out attribute);
                 if (returnCode != PKCS11ReturnCode.CKR_OK) throw new PKCS11Exception("Failed to find CKA_LABEL attribute", returnCode);
 
-                slotID = ConversionUtilities.IntPtrToByteArray(attribute.Value.pValue, (int) attribute.Value.ulValueLen);
-                if (slotID == null || slotID.Length == 0) throw new PKCS11Exception("The CKA_LABEL field data contains invalid content", PKCS11ReturnCode.CKR_DATA_INVALID);
+                labelBytes = ConversionUtilities.IntPtrToByteArray(attribute.Value.pValue, (int) attribute.Value.ulValueLen);
+                if (labelBytes == null || labelBytes.Length == 0) throw new PKCS11Exception("The CKA_LABEL field data contains invalid content", PKCS11ReturnCode.CKR_DATA_INVALID);
 
-                outAssociationID = slotID;
+                outAssociationID = labelBytes;
 
             } catch (Exception e) {
                 string errMsg = null;
@@ -125,7 +125,6 @@ namespace HSPKCS11Utils {
         /// </summary>
         public override PKCS11ReturnCode OnSearchForAssociatedCardContentEntries(PKCS11Wrapper wrapper, P11TokenDetails tokenDetails, uint hSession, byte[] associationID, P11CONTENTSRCH searchCriteria, ref List<IP11CardContentEntry> contentEntries) {
             PKCS11ReturnCode pkcsRV = PKCS11ReturnCode.CKR_OK;
-            onObjectDetectedExDelegate enumerateHandlerDelegate = null;
             List<IP11CardContentEntry> tmpKeyConts = null;
             List<PKCS11ObjectContainer> objs = null;
 
@@ -133,10 +132,8 @@ namespace HSPKCS11Utils {
                 if (wrapper == null) throw new PKCS11Exception("wrapper arguments is null", PKCS11ReturnCode.CKR_ARGUMENTS_BAD);
                 if (hSession == 0) throw new PKCS11Exception("session is invalid", PKCS11ReturnCode.CKR_SESSION_HANDLE_INVALID);
 
-                enumerateHandlerDelegate = processCSPKeyContainerHandler;
-
                 pkcsRV = PKCS11Utilities.enumerateCardContent(wrapper, tokenDetails, hSession, new CK_OBJECT[] { CK_OBJECT.CKO_DATA }, P11ENUMERATE.PUBLIC_PRIVATE_KEYS,
-                                                              enumerateHandlerDelegate, ref objs);
+                                                              processCSPKeyContainerHandler, ref objs);
                 if (pkcsRV != PKCS11ReturnCode.CKR_OK) {
                     // CKR_MECHANISM_INVALID and CKR_NO_OBJECTS_FOUND mean nothing matched, not a
                     // failure; contentEntries is left unchanged and that code is returned.
@@ -169,7 +166,7 @@ namespace HSPKCS11Utils {
             // Runs once per enumerated object and captures associationID, searchCriteria and
             // tmpKeyConts from the enclosing method. addObject is always false, so objs is never
             // filled; matches go to tmpKeyConts instead.
-            PKCS11ReturnCode processCSPKeyContainerHandler(PKCS11Wrapper w, P11TokenDetails d, uint s, ref PKCS11ObjectContainer objCont, ref bool addObject, ref P11ObjectDetectedResult result1) {
+            PKCS11ReturnCode processCSPKeyContainerHandler(PKCS11Wrapper w, P11TokenDetails d, uint s, ref PKCS11ObjectContainer objCont, ref bool addObject, ref P11ObjectDetectedResult result) {
 
                 PKCS11ReturnCode returnCode = PKCS11ReturnCode.CKR_OK;
                 IP11CardContentEntry keyContEntry = null;
@@ -177,7 +174,7 @@ namespace HSPKCS11Utils {
 
                 try {
 
-                    returnCode = processCSPKeyContainer(w, d, s, ref objCont, associationID, searchCriteria, ref keyContEntry, ref result1);
+                    returnCode = processCSPKeyContainer(w, d, s, ref objCont, associationID, searchCriteria, ref keyContEntry, ref result);
                     // CANCELED and MECHANISM_INVALID mean "not a match" and let enumeration carry
                     // on.
                     if (returnCode != PKCS11ReturnCode.CKR_OK && returnCode != PKCS11ReturnCode.CKR_FUNCTION_CANCELED && returnCode != PKCS11ReturnCode.CKR_MECHANISM_INVALID) throw new PKCS11Exception("processCSPKeyContainer failed.", returnCode);
@@ -199,7 +196,7 @@ namespace HSPKCS11Utils {
                     // In first-match mode an error ends the whole search unless the result was
                     // already changed.
                     if ((searchCriteria & P11CONTENTSRCH.SRCH_MASK) == P11CONTENTSRCH.SRCH_FIRST) {
-                        if (result1 == P11ObjectDetectedResult.CONTINUE) result1 = P11ObjectDetectedResult.END_SEARCH_FAIL;
+                        if (result == P11ObjectDetectedResult.CONTINUE) result = P11ObjectDetectedResult.END_SEARCH_FAIL;
                     }
 
                     if (e.GetType() == typeof(PKCS11Exception)) {

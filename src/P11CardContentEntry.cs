@@ -178,11 +178,11 @@ namespace HSPKCS11Utils
                               System.Console.WriteLine ("Subject: " + m_x509Certificate.Subject);
 
                               //Split the public key into lines of 62 chars 
-                              string dummyPubKey = System.Text.RegularExpressions.Regex.Replace (m_x509Certificate.GetPublicKeyString (), ".{62}", "$0\n");
+                              string wrappedPublicKey = System.Text.RegularExpressions.Regex.Replace (m_x509Certificate.GetPublicKeyString (), ".{62}", "$0\n");
                               // The regex adds a newline after every full run of 62 characters.
                               // For example, 140 hex characters become lines of 62, 62 and 16. A
                               // length that is an exact multiple of 62 leaves a trailing newline.
-                              System.Console.WriteLine ("Public Key:\n" + dummyPubKey);
+                              System.Console.WriteLine ("Public Key:\n" + wrappedPublicKey);
                               System.Console.WriteLine ("Public Key Parameters: " + m_x509Certificate.GetKeyAlgorithmParametersString ());
 
                               X509ExtensionEnumerator eeEnum = m_x509Certificate.Extensions.GetEnumerator ();
@@ -194,8 +194,8 @@ namespace HSPKCS11Utils
 
                               System.Console.WriteLine ("ThumbPrint: " + m_x509Certificate.Thumbprint);
                          }
-                    } catch (Exception ao) {
-                         System.Console.WriteLine ("Exception Occurred - " + ao.Message + ".");
+                    } catch (Exception e) {
+                         System.Console.WriteLine ("Exception Occurred - " + e.Message + ".");
                     }
                }
 

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-using static HSPKCS11Wrapper.PKCS11Exception;
 
 namespace HSPKCS11Utils
 {
@@ -1409,7 +1408,7 @@ namespace HSPKCS11Utils
             List<IP11CardContentEntry> contentEntries = null;
             uint hPublicKey = 0;
             uint hPrivateKey = 0;
-            byte[] referenceBuffer = null;
+            byte[] asn1PublicKey = null;
             String CSR = String.Empty;
             outCSR = null;
 
@@ -1463,12 +1462,12 @@ namespace HSPKCS11Utils
                 }
 
                 // contentEntries is passed in so the processor can see what is already on the
-                // card. referenceBuffer comes back from the processor and is the reference the CSR
-                // builder uses.
+                // card. asn1PublicKey comes back from the processor and is the DER public key the
+                // CSR carries.
                 returnCode = _processor.OnProcessCreateAssociatedKeyPair(wrapper,
                         tokenDetails, session,
                         associationID, keyPairDetails, contentEntries,
-                        out hPublicKey, out hPrivateKey, out referenceBuffer);
+                        out hPublicKey, out hPrivateKey, out asn1PublicKey);
                 if (returnCode != PKCS11ReturnCode.CKR_OK)
                 {
                     // The ID is logged as colon-separated hex, so binary IDs stay readable.
@@ -1481,7 +1480,7 @@ namespace HSPKCS11Utils
                 // Signed with hPrivateKey on the same session the key was created in. hPublicKey
                 // is not used by this method.
                 returnCode = PKCS11Utilities.PKCS11CreateCSR(wrapper, session,
-                        referenceBuffer,
+                        asn1PublicKey,
                         hPrivateKey,
                         X500CertString,
                         CSRDetails,

@@ -44,10 +44,8 @@ namespace HSPKCS11Utils
 					  //Check calling arguments
 					  if (modulus.ulValueLen == 0 || exponent.ulValueLen == 0 || outData == null) throw new PKCS11Exception ("One or more calling arguments is invalid.", PKCS11ReturnCode.CKR_ARGUMENTS_BAD);
 
-					  // Unchecked allows a constant above the signed 32-bit range to be cast
-					  // without a compile-time overflow error. Every call that passes the argument
-					  // check returns this code.
-					  rc = unchecked ((PKCS11ReturnCode)0x800003EE);
+					  // Every call that passes the argument check returns this code.
+					  rc = PKCS11ReturnCode.FUNCTION_NOT_IMPLEMENTED;
 					  
 				  } catch (PKCS11Exception e) {
 					  //Return the error code and log the exception

@@ -60,7 +60,6 @@ namespace HSPKCS11Wrapper
         CRYPTOAPI_FAILED                = 0x800003EB,
         OPTION_INVALID                  = 0x800003EC,
         NO_SMARTCARD_READER_PRESENT     = 0x800003ED,
-        /// <summary>Same value as the "not implemented" literal in PKCS11Conversions.</summary>
         FUNCTION_NOT_IMPLEMENTED        = 0x800003EE,
         SLOT_LIST_EMPTY                 = 0x800003EF,
         CKR_ARGUMENTS_BAD_ID            = 0x800003F0,
